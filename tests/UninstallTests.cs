@@ -15,13 +15,31 @@ namespace VoxaUninstall.Tests
 
         private readonly string home = Directory.CreateTempSubdirectory("voxa-").FullName;
 
-        private string Target => Path.Combine(home, ".local", "share", "Programs", "Voxa");
+        private string Target
+        {
+            get
+            {
+                return Path.Combine(home, ".local", "share", "Programs", "Voxa");
+            }
+        }
 
-        private string Installed => Path.Combine(Target, "Voxa.Uninstall.exe");
+        private string Installed
+        {
+            get
+            {
+                return Path.Combine(Target, "Voxa.Uninstall.exe");
+            }
+        }
 
         // The uninstall registry key, as Mono keeps it.
-        private string Key => Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows",
-            "currentversion", "uninstall", "voxa");
+        private string Key
+        {
+            get
+            {
+                return Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows",
+                    "currentversion", "uninstall", "voxa");
+            }
+        }
 
         // Lays out what the installer would. Under Mono the Start Menu folder is empty, so the
         // Start Menu shortcut lies under the working directory, which Run sets to home.
