@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -109,13 +110,25 @@ namespace VoxaUninstall
             {
                 using (process)
                 {
-                    // Only a Voxa process started from Target blocks removal, since its files
-                    // would be locked.
-                    if (string.Equals(Path.GetDirectoryName(process.MainModule.FileName), Target,
-                        StringComparison.OrdinalIgnoreCase))
+                    try
                     {
-                        MessageBox.Show("Bitte zuerst Voxa schließen.", "Voxa");
-                        return 1;
+                        // Only a Voxa process started from Target blocks removal, since its files
+                        // would be locked.
+                        if (string.Equals(Path.GetDirectoryName(process.MainModule.FileName), Target,
+                            StringComparison.OrdinalIgnoreCase))
+                        {
+                            MessageBox.Show("Bitte zuerst Voxa schließen.", "Voxa");
+                            return 1;
+                        }
+                    }
+                    catch (Win32Exception)
+                    {
+                        // Another user's process cannot be inspected, and it was not started from
+                        // this user's Target.
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // The process exited during the check, so it locks no file.
                     }
                 }
             }
